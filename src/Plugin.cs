@@ -10,6 +10,7 @@ using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
+using static LobbyName.Plugin;
 
 namespace LobbyName
 {
@@ -365,7 +366,7 @@ namespace LobbyName
 
         private bool LevelReadyNow()
         {
-            return _readySince >= 0f && (Time.realtimeSinceStartup - _readySince) * 1000f >= 0f;
+            return _readySince >= 0f && (Time.realtimeSinceStartup - _readySince) * 1000f >= DelayAfterLoading;
         }
 
         // True if the level counts as loaded now.
@@ -381,7 +382,7 @@ namespace LobbyName
                 return false;
             }
             if (_readySince < 0f) _readySince = now;
-            if ((now - _readySince) * 1000f < 0f) { _justLoaded = true; return false; }
+            if ((now - _readySince) * 1000f < DelayAfterLoading) { _justLoaded = true; return false; }
             return true;
         }
 
@@ -493,7 +494,7 @@ namespace LobbyName
             nameH = nameStyle.CalcSize(nameC).y;
 
             float gapTitle = titleSize * 0.3f;   // gap between the title and the line
-            float gapLower = 5f;                 // gap between the line and the lobby name
+            float gapLower = NameSpacing;        // gap between the line and the lobby name
             float blockH = titleH + gapTitle + gapName + gapLower + nameH;
             float blockTop = box.y + (box.height - blockH) / 2f;
             var titleRect = new Rect(box.x, blockTop, box.width, titleH);
@@ -582,11 +583,11 @@ namespace LobbyName
 
             bool on = _mode != Mode.Hidden; // is the panel currently being shown?
             // On the first ready frame after loading, the panel appears at full opacity and
-            // position instead of animating in.
+            // position instead of animating in, unless SlideAfterLoading is set.
             if (_justLoaded && LevelReadyNow())
             {
                 _justLoaded = false;
-                if (on) { _fade = 1f; _slide = 1f; }
+                if (on && !SlideAfterLoading) { _fade = 1f; _slide = 1f; }
             }
 
             // While the escape menu page moves, the panel follows its progress;
