@@ -306,8 +306,7 @@ namespace UnityEngine
                 foreach (var b in Objects.ToList().SelectMany(go => go.components.ToList()).OfType<MonoBehaviour>())
                 {
                     if (!b.isActiveAndEnabled) continue;
-                    GUI.matrix = Matrix4x4.identity;
-                    GUI.color = Color.white;
+                    if (message == "OnGUI") { GUI.matrix = Matrix4x4.identity; GUI.color = Color.white; }   // each OnGUI call starts afresh
                     Send(b, message);
                 }
         }
