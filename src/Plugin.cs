@@ -628,9 +628,9 @@ namespace LobbyName
             if (state == 1 || state == 4) { progress = 1f; return true; }
             if (state != 0) return false;
 
-            // The page is no longer listed by the menu manager.
+            // The page is no longer listed by the menu manager, so the panel keeps its own timing.
             var mmGo = _mmInstance?.GetValue(null);
-            if (mmGo != null && _mmAllPages?.GetValue(mmGo) is IList allPages && !allPages.Contains(p)) return true;
+            if (mmGo != null && _mmAllPages?.GetValue(mmGo) is IList allPages && !allPages.Contains(p)) return false;
 
             var rt = _pageRect.GetValue(p) as RectTransform;
             if (rt == null) return false;
