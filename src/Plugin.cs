@@ -246,8 +246,8 @@ namespace LobbyName
             // States 2 and 5 hide the panel here. IsPopup treats the same two states as not open.
             if (state == 2 || state == 5) return Mode.Hidden;
             Component current = null;
-            var mmGo = _mmInstance?.GetValue(null);
-            if (mmGo != null) current = _mmCurrentPage?.GetValue(mmGo) as Component;
+            var menuManager = _mmInstance?.GetValue(null);
+            if (menuManager != null) current = _mmCurrentPage?.GetValue(menuManager) as Component;
             // Another page is in front of the escape menu. A MenuLib page or a pop-up dims the
             // panel, and any other full page hides it.
             if (current != null && current != page)
@@ -263,7 +263,7 @@ namespace LobbyName
 
             // The escape menu is the current page, but a pop-up can still be open over it
             // somewhere in the page list.
-            if (_mmAllPages != null && mmGo != null && _mmAllPages.GetValue(mmGo) is IList allPages)
+            if (_mmAllPages != null && menuManager != null && _mmAllPages.GetValue(menuManager) is IList allPages)
                 foreach (var o in allPages)
                 {
                     var c = o as Component;
@@ -276,7 +276,7 @@ namespace LobbyName
         private FieldInfo _mmAllPages;
         private FieldInfo _popUpAnimation, _onTopOfOther; // MenuPage
         private FieldInfo _pageRect, _pageOriginal;       // MenuPage: rectTransform, originalPosition
-        private Component _escPage;                       // cached instance, for IsPopup
+        private Component _escPage;                       // cached instance, for TryEscProgress
         private float _dim, _fade, _slide;                // value 0-1 (visual, may slightly lag behind the state)
         private static readonly (float dx, float dy, float a)[] ShadowSpots = {
             (2f, 2f, 0.55f), (1f, 2f, 0.25f), (2f, 1f, 0.25f), (3f, 3f, 0.30f), (1f, 1f, 0.20f) };
@@ -511,16 +511,16 @@ namespace LobbyName
             if (shadowA > 0f)
             {
                 _shadowStyle.fontSize = titleSize;
-                var stA = new GUIContent("LobbyName");
+                var shadowTitle = new GUIContent("LobbyName");
                 _shadowNameStyle.fontSize = nameStyle.fontSize;
                 // The shadow style has rich text off, so tags are stripped here or they would show
                 // as literal text.
-                var stN = new GUIContent(nameStyle.richText ? StripTags(nameC.text) : nameC.text);
+                var shadowName = new GUIContent(nameStyle.richText ? StripTags(nameC.text) : nameC.text);
                 foreach (var (dx, dy, wgt) in ShadowSpots)
                 {
                     GUI.color = new Color(1f, 1f, 1f, shadowA * wgt);
-                    GUI.Label(Move(titleRect, dx, dy), stA, _shadowStyle);
-                    GUI.Label(Move(nameRect, dx, dy), stN, _shadowNameStyle);
+                    GUI.Label(Move(titleRect, dx, dy), shadowTitle, _shadowStyle);
+                    GUI.Label(Move(nameRect, dx, dy), shadowName, _shadowNameStyle);
                     if (lineW > 0f)
                     {
                         GUI.color = new Color(0f, 0f, 0f, shadowA * wgt);
@@ -629,8 +629,8 @@ namespace LobbyName
             if (state != 0) return false;
 
             // The page is no longer listed by the menu manager, so the panel keeps its own timing.
-            var mmGo = _mmInstance?.GetValue(null);
-            if (mmGo != null && _mmAllPages?.GetValue(mmGo) is IList allPages && !allPages.Contains(p)) return false;
+            var menuManager = _mmInstance?.GetValue(null);
+            if (menuManager != null && _mmAllPages?.GetValue(menuManager) is IList allPages && !allPages.Contains(p)) return false;
 
             var rt = _pageRect.GetValue(p) as RectTransform;
             if (rt == null) return false;
