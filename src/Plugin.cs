@@ -458,8 +458,7 @@ namespace LobbyName
 
             // Leaves at least 10 units of margin on each side on narrow screens.
             float boxW = Mathf.Min(BoxWidth, w - 20f);
-            float boxH = BoxHeight;
-            var box = new Rect((w - boxW) / 2f, PositionY + yOffset, boxW, boxH);
+            var box = new Rect((w - boxW) / 2f, PositionY + yOffset, boxW, BoxHeight);
 
             // Brightness factor for the whole panel while dimmed.
             float r = 1f - (DimStrength / 100f) * Ease(_dim);
@@ -467,12 +466,10 @@ namespace LobbyName
             // The colour tag is pre-multiplied by the dim factor r and the opacity k, so the
             // orange word dims and fades with the rest. At full dim, r = 1 - 0.87 = 0.13.
             var titleC = new GUIContent($"Lobby<color=#{Hex(Orange, r, k)}>Name</color>");
-            int titleSize = TitleFontSize;
-            _labelStyle.fontSize = titleSize;
+            _labelStyle.fontSize = TitleFontSize;
             float titleH = _labelStyle.CalcSize(titleC).y;
-            float lineH = LineThickness;
             float lineW = Mathf.Min(LineWidth, box.width - 6f);
-            float gapName = lineW > 0f ? lineH : 0f;
+            float gapName = lineW > 0f ? LineThickness : 0f;
             float nameW = box.width - 28f;
 
             GUIContent nameC; GUIStyle nameStyle; float nameH;
@@ -493,14 +490,13 @@ namespace LobbyName
             }
             nameH = nameStyle.CalcSize(nameC).y;
 
-            float gapTitle = titleSize * 0.3f;   // gap between the title and the line
-            float gapLower = NameSpacing;        // gap between the line and the lobby name
-            float blockH = titleH + gapTitle + gapName + gapLower + nameH;
+            float gapTitle = TitleFontSize * 0.3f;   // gap between the title and the line
+            float blockH = titleH + gapTitle + gapName + NameSpacing + nameH;
             float blockTop = box.y + (box.height - blockH) / 2f;
             var titleRect = new Rect(box.x, blockTop, box.width, titleH);
             blockTop += titleH + gapTitle;
-            var lineRect = new Rect(box.x + (box.width - lineW) / 2f, blockTop, lineW, lineH);
-            blockTop += gapName + gapLower;
+            var lineRect = new Rect(box.x + (box.width - lineW) / 2f, blockTop, lineW, LineThickness);
+            blockTop += gapName + NameSpacing;
             var nameRect = new Rect(box.x + 14f, blockTop, nameW, nameH);
 
             // Drop shadow: the title, name and line drawn in black at a few
@@ -510,7 +506,7 @@ namespace LobbyName
             // weight. At full opacity the heaviest copy is drawn at 0.55.
             if (shadowA > 0f)
             {
-                _shadowStyle.fontSize = titleSize;
+                _shadowStyle.fontSize = TitleFontSize;
                 var shadowTitle = new GUIContent("LobbyName");
                 _shadowNameStyle.fontSize = nameStyle.fontSize;
                 // The shadow style has rich text off, so tags are stripped here or they would show
